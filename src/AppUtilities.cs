@@ -8,12 +8,12 @@ public static class AppUtilities
     /// <summary>
     /// The machine name of the author's old laptop.
     /// </summary>
-    public const string LanveTroLaptopOldMachineName = "LANVETRO-OLD";
+    private const string LanveTroLaptopOldMachineName = "LANVETRO-OLD";
 
     /// <summary>
     /// The machine name of the author's new laptop.
     /// </summary>
-    public const string LanveTroLaptopNewMachineName = "LANVETRO-NEW";
+    private const string LanveTroLaptopNewMachineName = "LANVETRO-NEW";
 
     /// <summary>
     /// Whether the program runs on the author's old laptop.

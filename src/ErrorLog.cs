@@ -10,7 +10,7 @@ public static class ErrorLog
     /// <summary>
     /// The full name of the error log file, e.g. <c>%LOCALAPPDATA%\Ixsavik\ErrorLog.txt</c>.
     /// </summary>
-    public static string FilePath { get; } = Path.Combine(
+    private static string FilePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixsavik", "ErrorLog.txt");
 
     /// <summary>
