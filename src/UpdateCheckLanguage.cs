@@ -6,8 +6,12 @@ namespace Ixsavik.Shared;
 public enum UpdateCheckLanguage
 {
     /// <summary>
-    /// Members have no explicit values, so reordering changes their numeric values.
+    /// English.
     /// </summary>
     English,
+
+    /// <summary>
+    /// Dutch.
+    /// </summary>
     Dutch,
 }
