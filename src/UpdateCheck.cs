@@ -371,10 +371,10 @@ namespace Ixsavik.Shared
             // Both strings must match yyyy-MM-dd exactly after trimming. "2026-5-21" or an added
             // time of day gives null, and the result is reported as NoVersion rather than as a
             // failed load.
-            int? compareVersions = CompareVersions(latestVersion, currentVersion);
+            int? comparison = CompareVersions(latestVersion, currentVersion);
             // The page was loaded, so this is not PageNotLoaded. Callers therefore still save the
             // date of the check.
-            if (compareVersions is null)
+            if (comparison is null)
             {
                 log($"Update check: the versions cannot be compared (latest \"{latestVersion}\", current \"{currentVersion}\"; expected {VersionFormat}).");
                 return (Outcome.NoVersion, null);
@@ -383,7 +383,7 @@ namespace Ixsavik.Shared
             // Equal dates and an older page version both count as UpToDate. Only a strictly later
             // date on the page gives NewerVersion, so a version that is ahead of the page never
             // prompts.
-            return compareVersions > 0
+            return comparison > 0
                 ? (Outcome.NewerVersion, latestVersion)
                 : (Outcome.UpToDate, latestVersion);
         }
